@@ -1,0 +1,58 @@
+using System;
+using System.Data;
+
+namespace CyvaRia
+{
+	/// <summary>
+	/// Runs SQL on one connection; a derived class opens, takes over and closes it in its own way.
+	/// The connection is opened on first use.
+	/// </summary>
+	public abstract class DbOperations
+	{
+		protected string connectionString;
+		protected IDbConnection connection;
+		protected IDbCommand command;
+
+		protected DbOperations()
+		{
+		}
+
+		protected DbOperations(string connectionString)
+		{
+			this.connectionString = connectionString;
+		}
+
+		protected DbOperations(IConnParam cp) : this(cp.ConnectionString)
+		{
+		}
+
+		protected DbOperations(IDbConnection conn)
+		{
+			_set_connection(conn);
+		}
+
+		protected abstract void _connect();
+		protected abstract void _set_connection(IDbConnection conn);
+		protected abstract void _disconnect();
+
+		private IDbCommand Prepare(string sql)
+		{
+			if (connection == null || connection.State != ConnectionState.Open) _connect();
+			command.CommandText = sql;
+			return command;
+		}
+
+		public int Execute(string sql) => Prepare(sql).ExecuteNonQuery();
+
+		/// <summary>
+		/// The first value of the result as text, empty when there is none.
+		/// </summary>
+		public string GetElement(string sql)
+		{
+			object o = Prepare(sql).ExecuteScalar();
+			return o == null || o is DBNull ? "" : Convert.ToString(o);
+		}
+
+		public void Disconnect() => _disconnect();
+	}
+}

@@ -1,0 +1,7 @@
+namespace CyvaRia
+{
+	public interface IConnParam
+	{
+		string ConnectionString { get; }
+	}
+}
