@@ -20,6 +20,7 @@ namespace PhotoManager
         private void Application_Startup(object sender, StartupEventArgs e)
         {
             Alerts.LogFile = Path.Combine(App.UserDirectory, "PhotoManager.log");
+            System.AppDomain.CurrentDomain.SetData("DataDirectory", UserDirectory);
             Alerts.MsgBox = CyvaRia.AlertMsgBox.Show;
 
             // Check if only one running
@@ -45,7 +46,7 @@ namespace PhotoManager
                 PhotoManager.Properties.Settings.Default.Save();
             }
 
-            if (PhotoManager.Properties.Settings.Default.UserStyle != Properties.Settings.Default.DefaultStyle)
+            if (PhotoManager.Properties.Settings.Default.UserStyle != PhotoManager.Properties.Settings.Default.DefaultStyle)
             {
                 SetUserStyle();
             }
@@ -58,7 +59,7 @@ namespace PhotoManager
 
         public static void SetUserStyle()
         {
-            string uri = string.Format("pack://application:,,,/Resources;component/{0}Theme.xaml", Properties.Settings.Default.UserStyle);
+            string uri = string.Format("pack://application:,,,/Resources;component/{0}Theme.xaml", PhotoManager.Properties.Settings.Default.UserStyle);
             // Clearing first leaves only the theme dictionary's entries.
             Application.Current.Resources.Clear();
             Application.Current.Resources.Source = new System.Uri(uri);

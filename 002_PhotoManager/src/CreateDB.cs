@@ -26,9 +26,9 @@ namespace PhotoManager
                 throw new ArgumentException("Invalid path: + " + dbPath);
             }
 
-            if (!Directory.Exists(directory))
+            if (!System.IO.Directory.Exists(directory))
             {
-                Directory.CreateDirectory(directory);
+                System.IO.Directory.CreateDirectory(directory);
             }
 
             DbOperationsSqlite.CreateDB(dbPath);

@@ -25,7 +25,7 @@ namespace PhotoManager
                 Clear();
             }
 
-            if (File.Exists(path))
+            if (System.IO.File.Exists(path))
             {
                 using (var reader = new StreamReader(path))
                 {

@@ -345,9 +345,8 @@ namespace PhotoManager
 
                     var saveAfter = Properties.Settings.Default.SyncSaveAfter;
 
-                    // Runs while the task is running or items remain; a task not yet in Running
-                    // state with an empty queue ends the loop early.
-                    while ((sendThread.Status == TaskStatus.Running) || (parsedFilesQueue.IsEmpty == false))
+                    // Runs until the task has ended and no items remain.
+                    while (!sendThread.IsCompleted || (parsedFilesQueue.IsEmpty == false))
                     {
                         if (bckWorker.CancellationPending) { cancellationSource.Cancel(); sendThread.Wait(5000); break; }
                         if (parsedFilesQueue.IsEmpty) { Thread.Sleep(100); continue; }

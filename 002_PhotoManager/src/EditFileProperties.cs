@@ -51,8 +51,8 @@ namespace PhotoManager {
 
                 if (MainWindow.ExifTool.SetExifInto(pmEnt.GetFullPath(file), @"Rating", rating.ToString(), true)) file.Rating = rating;
             }
-            file.Camera.Name = camera.Text;
-            file.Lens.Name = lens.Text;
+            if (file.Camera != null) file.Camera.Name = camera.Text;
+            if (file.Lens != null) file.Lens.Name = lens.Text;
             file.Tags.Clear();
             foreach (var item in selectedTags) file.Tags.Add(item);
             file.Faces.Clear();
@@ -115,8 +115,8 @@ namespace PhotoManager {
             }
             foreach (var item in file.Tags) tagSelector.Add(item.Name);
             foreach (var item in file.Faces) faceSelector.Add(item.Name);
-            camera.SelectedItem = file.Camera.Name;
-            lens.SelectedItem = file.Lens.Name;
+            camera.SelectedItem = file.Camera?.Name;
+            lens.SelectedItem = file.Lens?.Name;
             obsTxt.Text = file.Obs;
         }
     }

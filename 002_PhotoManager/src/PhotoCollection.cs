@@ -50,7 +50,7 @@ namespace PhotoManager
             try
             {
                 foreach (var f in fl)
-                    if (File.Exists(f))
+                    if (System.IO.File.Exists(f))
                         Add(new PhotoThumbnail(f));
             }
             catch (Exception e)
@@ -63,7 +63,7 @@ namespace PhotoManager
         {
             Clear();
             // A null, empty or missing folder leaves the list empty rather than failing.
-            if (string.IsNullOrEmpty(path) || !Directory.Exists(path)) return;
+            if (string.IsNullOrEmpty(path) || !System.IO.Directory.Exists(path)) return;
             try
             {
                 // Only files whose extension matches these two are listed; subfolders are searched

@@ -312,7 +312,7 @@ namespace PhotoManager
                     throw new InvalidOperationException($"missing parent directory for {d.Name} while building cache");
                 }
 
-                this.dirCache.Add(Path.Combine(parPath, d.Name), d);
+                this.dirCache.Add(parPath + Path.DirectorySeparatorChar + d.Name, d);
             }
         }
     }
