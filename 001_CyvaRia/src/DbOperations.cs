@@ -35,21 +35,32 @@ namespace CyvaRia
 		protected abstract void _set_connection(IDbConnection conn);
 		protected abstract void _disconnect();
 
-		private IDbCommand Prepare(string sql)
+		private IDbCommand Prepare(string sql, object[] values)
 		{
 			if (connection == null || connection.State != ConnectionState.Open) _connect();
 			command.CommandText = sql;
+			command.Parameters.Clear();
+			for (int i = 0; i < values.Length; i++)
+			{
+				var p = command.CreateParameter();
+				p.ParameterName = "@p" + i;
+				p.Value = values[i] ?? DBNull.Value;
+				command.Parameters.Add(p);
+			}
 			return command;
 		}
 
-		public int Execute(string sql) => Prepare(sql).ExecuteNonQuery();
+		/// <summary>
+		/// Runs the statement; the values are bound in order to the parameters @p0, @p1, ...
+		/// </summary>
+		public int Execute(string sql, params object[] values) => Prepare(sql, values).ExecuteNonQuery();
 
 		/// <summary>
 		/// The first value of the result as text, empty when there is none.
 		/// </summary>
 		public string GetElement(string sql)
 		{
-			object o = Prepare(sql).ExecuteScalar();
+			object o = Prepare(sql, new object[0]).ExecuteScalar();
 			return o == null || o is DBNull ? "" : Convert.ToString(o);
 		}
 

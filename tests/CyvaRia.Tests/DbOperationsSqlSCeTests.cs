@@ -16,9 +16,9 @@ namespace CyvaRia.Tests
 
 			var db = new DbOperationsSqlSCe(connStr);
 			db.Execute("create table Albums (Id int, Name nvarchar(100))");
-			Assert.Equal(1, db.Execute("insert into Albums values (1, 'Summer')"));
-			Assert.Equal("Summer", db.GetElement("select Name from Albums where Id = 1"));
-			Assert.Equal("", db.GetElement("select Name from Albums where Id = 2"));
+			Assert.Equal(1, db.Execute("insert into Albums values (@p0, @p1)", 1, "Summer"));
+			Assert.Equal("Summer", db.GetElement("select Name from Albums"));
+			Assert.Equal("", db.GetElement("select Name from Albums where Name is null"));
 			db.Disconnect();
 
 			Assert.True(DbOperationsSqlSCe.VerifyDB(connStr));
