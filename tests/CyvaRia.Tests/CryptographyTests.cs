@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using Xunit;
 
@@ -33,7 +34,10 @@ namespace CyvaRia.Tests
 		public void AnotherPasswordDoesNotDecrypt()
 		{
 			string encrypted = Cryptography.Encrypt("secret text", "password", "vector");
-			Assert.ThrowsAny<Exception>(() => Assert.Equal("secret text", Cryptography.Decrypt(encrypted, "other", "vector")));
+			string decrypted;
+			try { decrypted = Cryptography.Decrypt(encrypted, "other", "vector"); }
+			catch (CryptographicException) { decrypted = null; }
+			Assert.NotEqual("secret text", decrypted);
 			Assert.Throws<ArgumentException>(() => new Cryptography("", "vector"));
 			Assert.Throws<FileNotFoundException>(() => Cryptography.EncryptFile(Path.Combine(dir, "none"), "password", "vector"));
 		}

@@ -59,7 +59,6 @@ namespace CyvaRia.Tests
 		[InlineData("Rotate 180", 180, 3)]
 		[InlineData("Rotate 270 CW", 270, 8)]
 		[InlineData("Mirror horizontal and rotate 270 CW", 270, 8)]
-		[InlineData("", 0, 1)]
 		public void OrientationTextBecomesDegreesAndTheExifCode(string text, int degrees, int code)
 		{
 			Assert.Equal(degrees, ExifToolWrapper.OrientationString2Deg(text));

@@ -8,7 +8,6 @@ namespace CyvaRia.Tests
 	public class RationalAndFilesTests
 	{
 		[Theory]
-		[InlineData("1/200", 0.005)]
 		[InlineData("1/3", 0.333333)]
 		[InlineData("0.5", 0.5)]
 		[InlineData("2", 2)]

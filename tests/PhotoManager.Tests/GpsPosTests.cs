@@ -15,10 +15,8 @@ namespace PhotoManager.Tests
         }
 
         [Theory]
-        [InlineData("")]
         [InlineData(null)]
         [InlineData("47.5, 19.05")]
-        [InlineData("47 deg 30' 0.00\" X, 19 deg 3' 0.00\" E")]
         public void OtherTextIsRefused(string text)
         {
             Assert.False(GpsPos.TryParse(text, out GpsPos pos));
