@@ -1,14 +1,14 @@
 // Stand-in for SQL Server Compact's SqlCeConnection: the database named by "Data Source" is an
-// SQLite file opened through Mono.Data.Sqlite. A password is accepted and not used: nothing is encrypted.
+// SQLite file opened through System.Data.SQLite. A password is accepted and not used: nothing is encrypted.
 using System.Data;
 using System.Data.Common;
-using Mono.Data.Sqlite;
+using System.Data.SQLite;
 
 namespace System.Data.SqlServerCe
 {
 	public sealed class SqlCeConnection : DbConnection
 	{
-		private readonly SqliteConnection inner = new SqliteConnection();
+		private readonly SQLiteConnection inner = new SQLiteConnection();
 		private string connectionString;
 
 		public SqlCeConnection(string connectionString)
@@ -19,7 +19,7 @@ namespace System.Data.SqlServerCe
 		internal static string SqliteConnectionString(string sqlCeConnectionString)
 		{
 			var ce = new DbConnectionStringBuilder { ConnectionString = sqlCeConnectionString };
-			return new SqliteConnectionStringBuilder { DataSource = (string)ce["Data Source"], FailIfMissing = true }.ConnectionString;
+			return new SQLiteConnectionStringBuilder { DataSource = (string)ce["Data Source"], FailIfMissing = true }.ConnectionString;
 		}
 
 		public override string ConnectionString

@@ -1,8 +1,8 @@
 // Stand-in for SQL Server Compact's SqlCeEngine: the same maintenance calls, done on an SQLite file
-// through Mono.Data.Sqlite. SQLite has one file format and no row-level repair, so Upgrade and Repair
+// through System.Data.SQLite. SQLite has one file format and no row-level repair, so Upgrade and Repair
 // rebuild the file (in place, or into the file of the second connection string) as Compact does.
+using System.Data.SQLite;
 using System.IO;
-using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
@@ -19,9 +19,9 @@ namespace System.Data.SqlServerCe
 
 		public void CreateDatabase()
 		{
-			string path = new SqliteConnectionStringBuilder(connectionString).DataSource;
+			string path = new SQLiteConnectionStringBuilder(connectionString).DataSource;
 			if (File.Exists(path)) throw new IOException("The database file already exists: " + path);
-			SqliteConnection.CreateFile(path);
+			SQLiteConnection.CreateFile(path);
 		}
 
 		public bool Verify() => (string)Run("pragma integrity_check", null) == "ok";
@@ -37,12 +37,12 @@ namespace System.Data.SqlServerCe
 		private void Rebuild(string destConnectionString)
 		{
 			if (string.IsNullOrEmpty(destConnectionString)) Run("vacuum", null);
-			else Run("vacuum into @dest", new SqliteConnectionStringBuilder(SqlCeConnection.SqliteConnectionString(destConnectionString)).DataSource);
+			else Run("vacuum into @dest", new SQLiteConnectionStringBuilder(SqlCeConnection.SqliteConnectionString(destConnectionString)).DataSource);
 		}
 
 		private object Run(string sql, string dest)
 		{
-			using (var conn = new SqliteConnection(connectionString))
+			using (var conn = new SQLiteConnection(connectionString))
 			using (var cmd = conn.CreateCommand())
 			{
 				conn.Open();

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity.Core.Mapping;
 using System.Data.Entity.Core.Metadata.Edm;
+using System.Data.SQLite;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml;
-using Mono.Data.Sqlite;
+using CyvaRia.Tests;
 using Xunit;
 
 namespace PhotoManager.Tests
@@ -45,24 +47,24 @@ namespace PhotoManager.Tests
             }
         }
 
-        [Fact]
-        public void StoreModelDescribesTheTablesCreateDBMakes()
+        [SqliteFact]
+        public void CatalogueIsCreatedUpgradedAndCleanedUpWithTheStoreModelsTables()
         {
-            var commands = (string[])typeof(CreateDB).GetField("CreateCommands", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "PhotoManager.db");
+            CreateDB.Create(path);
+            CreateDB.Upgrade(path);
+            CreateDB.Cleanup(path, true);
+
             var store = new StoreItemCollection(Read("PhotoManager.ssdl"));
-            using (var conn = new SqliteConnection("Data Source=:memory:"))
+            using (var conn = new SQLiteConnection("Data Source=" + path))
             {
                 conn.Open();
-                foreach (string sql in commands)
-                    using (var cmd = new SqliteCommand(sql, conn))
-                        cmd.ExecuteNonQuery();
-
                 var tables = store.GetItems<EntityContainer>().Single().BaseEntitySets.OfType<EntitySet>().ToList();
                 Assert.Equal(8, tables.Count);
                 foreach (EntitySet table in tables)
                 {
                     var columns = new List<string>();
-                    using (var cmd = new SqliteCommand("select name from pragma_table_info(@table)", conn))
+                    using (var cmd = new SQLiteCommand("select name from pragma_table_info(@table)", conn))
                     {
                         cmd.Parameters.AddWithValue("@table", table.Name);
                         using (var reader = cmd.ExecuteReader())
