@@ -25,7 +25,7 @@ namespace PhotoManager
         /// </summary>
         private readonly RegexCaptures regexCaptures = new RegexCaptures(@"^([\d\.]+)", RegexOptions.None);
         private MD5 md5 = new MD5CryptoServiceProvider();
-        private readonly List<DiskFileToDbMapper> newFiles = new List<DiskFileToDbMapper>();
+        private readonly Dictionary<string, DiskFileToDbMapper> newFiles = new Dictionary<string, DiskFileToDbMapper>();
         /// <summary>
         /// Keyed by "directory id/file name", the same key shape used for the database dictionary
         /// in Synchronize, so lookups and the missing-file check line up.
@@ -128,7 +128,8 @@ namespace PhotoManager
                     // new entry
                     newMapper.IsNew = true;
                     newMapper.DbFile = new File { Directory_id = dbDir.Id, Name = filename };
-                    newFiles.Add(newMapper);
+                    // Keyed as existingFiles, so a photo reached twice (a watched folder and its subfolder) is added once.
+                    newFiles[id] = newMapper;
                 }
             }
         }
@@ -216,12 +217,12 @@ namespace PhotoManager
                 if (exifData.TryGetValue("ISO", out exifValue) && Int32.TryParse(exifValue, out valueInt)) { fm.DbFile.Iso = valueInt; if (valueInt < minIso) { minIso = valueInt; progressNotifications.TryAdd("period_min", true); } else if (valueInt > maxIso) { maxIso = valueInt; progressNotifications.TryAdd("period_max", true); } }
                 
                 double valueDouble;
-                if (exifData.TryGetValue("Focal Length", out exifValue)) { regexCaptures.Match(exifValue); if (regexCaptures.IsMatched && regexCaptures.NrOfCaptures == 1 && Double.TryParse(regexCaptures[0], out valueDouble)) { fm.DbFile.Focal_length = valueDouble; } }
-                if (exifData.TryGetValue("Focal Length In 35mm Format", out exifValue)) { regexCaptures.Match(exifValue); if (regexCaptures.IsMatched && regexCaptures.NrOfCaptures == 1 && Double.TryParse(regexCaptures[0], out valueDouble)) { fm.DbFile.Focal_length_35 = valueDouble; if (valueDouble < minFocLen) { minFocLen = valueDouble; progressNotifications.TryAdd("period_min", true); } else if (valueDouble > maxFocLen) { maxFocLen = valueDouble; progressNotifications.TryAdd("period_max", true); } } }
+                if (exifData.TryGetValue("Focal Length", out exifValue)) { regexCaptures.Match(exifValue); if (regexCaptures.IsMatched && regexCaptures.NrOfCaptures == 1 && Double.TryParse(regexCaptures[0], NumberStyles.Float, CultureInfo.InvariantCulture, out valueDouble)) { fm.DbFile.Focal_length = valueDouble; } }
+                if (exifData.TryGetValue("Focal Length In 35mm Format", out exifValue)) { regexCaptures.Match(exifValue); if (regexCaptures.IsMatched && regexCaptures.NrOfCaptures == 1 && Double.TryParse(regexCaptures[0], NumberStyles.Float, CultureInfo.InvariantCulture, out valueDouble)) { fm.DbFile.Focal_length_35 = valueDouble; if (valueDouble < minFocLen) { minFocLen = valueDouble; progressNotifications.TryAdd("period_min", true); } else if (valueDouble > maxFocLen) { maxFocLen = valueDouble; progressNotifications.TryAdd("period_max", true); } } }
                 
-                if (exifData.TryGetValue("Flash", out exifValue)) { fm.DbFile.Flash = !String.IsNullOrEmpty(exifValue) && exifValue != "No Flash"; }
+                if (exifData.TryGetValue("Flash", out exifValue)) { fm.DbFile.Flash = !String.IsNullOrEmpty(exifValue) && !exifValue.StartsWith("No") && !exifValue.StartsWith("Off") && !exifValue.Contains("Did not fire"); }
                 
-                if ((exifData.TryGetValue("F Number", out exifValue) || exifData.TryGetValue("Aperture Value", out exifValue) || exifData.TryGetValue("Aperture", out exifValue)) && Double.TryParse(exifValue, out var valueDouble2)) { fm.DbFile.Fnumber = valueDouble2; if (valueDouble2 < minFnumber) { minFnumber = valueDouble2; progressNotifications.TryAdd("period_min", true); } else if (valueDouble2 > maxFnumber) { maxFnumber = valueDouble2; progressNotifications.TryAdd("period_max", true); } }
+                if ((exifData.TryGetValue("F Number", out exifValue) || exifData.TryGetValue("Aperture Value", out exifValue) || exifData.TryGetValue("Aperture", out exifValue)) && Double.TryParse(exifValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var valueDouble2)) { fm.DbFile.Fnumber = valueDouble2; if (valueDouble2 < minFnumber) { minFnumber = valueDouble2; progressNotifications.TryAdd("period_min", true); } else if (valueDouble2 > maxFnumber) { maxFnumber = valueDouble2; progressNotifications.TryAdd("period_max", true); } }
                 
                 if ((exifData.TryGetValue("Shutter Speed Value", out exifValue) || exifData.TryGetValue("Shutter Speed", out exifValue) || exifData.TryGetValue("Exposure Time", out exifValue))) { var valueDouble5 = CyvaRia.Rational.FromString(exifValue).ToDouble(6); fm.DbFile.Exposure = valueDouble5; if (valueDouble5 < minExp) { minExp = valueDouble5; progressNotifications.TryAdd("period_min", true); } else if (valueDouble5 > maxExp) { maxExp = valueDouble5; progressNotifications.TryAdd("period_max", true); } }
             }
@@ -256,8 +257,8 @@ namespace PhotoManager
 
             using (var pmEnt = new PhotoManagerEntities())
             {
-                // Automatic change detection is off for speed over many files; the loop relies on
-                // Add, Remove and SaveChanges instead.
+                // Automatic change detection is off for speed over many files: Add, Remove and the
+                // queries do not scan the tracked rows, and SaveChanges detects the changes before it saves.
                 pmEnt.Configuration.AutoDetectChangesEnabled = false;
                 
                 // Checked before any scan, so with 100 or more files stored an unlicensed copy
@@ -483,6 +484,9 @@ namespace PhotoManager
                     {
                         this.Notify();
                     }
+
+                    // A file that could not be read ends the parsing task; its error goes on to the caller.
+                    sendThread.GetAwaiter().GetResult();
                 }
                 finally
                 {
@@ -490,7 +494,7 @@ namespace PhotoManager
                     this.ChangesFound = pmEnt.ChangesSaved;
                 }
             }
-            SyncCompleted = true;
+            SyncCompleted = !bckWorker.CancellationPending;
         }
 
         #endregion
@@ -525,7 +529,7 @@ namespace PhotoManager
 				// process new files
 	            UpdateProgress(string.Format("Adding new files: 0 of {0}", totalNewFiles));
 
-                foreach (var mapper in newFiles)
+                foreach (var mapper in newFiles.Values)
 				{
 					if (cancelToken.IsCancellationRequested) { return; }
                     // returns false if file was not changed so no need to update db

@@ -52,6 +52,8 @@ namespace PhotoManager
 
         public override int SaveChanges()
         {
+            // With automatic detection off, changes made through the properties are found here, or they are not saved.
+            if (!this.Configuration.AutoDetectChangesEnabled) this.ChangeTracker.DetectChanges();
             int ret = base.SaveChanges();
             // Sticky until read: a later save that writes nothing does not clear an earlier true.
             this.changesSaved = this.changesSaved || ret > 0;
