@@ -30,12 +30,14 @@ namespace PhotoManager {
                 if (!Alerts.Ask("Camera exceeds 200 characters, will be truncated. Continue?")) return;
                 camera.Text = camera.Text.Remove(200);
             }
-            NewCameraAdded = pmEnt.Files.All(x => x.Camera.Name != camera.Text);
+            var cameraRow = string.IsNullOrEmpty(camera.Text) ? null : pmEnt.Cameras.SingleOrDefault(x => x.Name == camera.Text);
+            NewCameraAdded = !string.IsNullOrEmpty(camera.Text) && cameraRow == null;
             if (lens.Text.Length > 200) {
                 if (!Alerts.Ask("Lens exceeds 200 characters, will be truncated. Continue?")) return;
                 lens.Text = lens.Text.Remove(200);
             }
-            NewLensAdded = pmEnt.Files.All(x => x.Lens.Name != lens.Text);
+            var lensRow = string.IsNullOrEmpty(lens.Text) ? null : pmEnt.Lenses.SingleOrDefault(x => x.Name == lens.Text);
+            NewLensAdded = !string.IsNullOrEmpty(lens.Text) && lensRow == null;
             var selectedTags = tagSelector.SelectedItems.Select(item => pmEnt.Tags.Single(x => x.Name == item)).ToList();
             var selectedFaces = faceSelector.SelectedItems.Select(item => pmEnt.Faces.Single(x => x.Name == item)).ToList();
             byte rating = 0;
@@ -51,8 +53,14 @@ namespace PhotoManager {
 
                 if (MainWindow.ExifTool.SetExifInto(pmEnt.GetFullPath(file), @"Rating", rating.ToString(), true)) file.Rating = rating;
             }
-            if (file.Camera != null) file.Camera.Name = camera.Text;
-            if (file.Lens != null) file.Lens.Name = lens.Text;
+            // The photo points to the camera and lens of those names (new rows when unknown, none when empty). The ids are
+            // set too: a camera or lens that was never loaded is not cleared by setting it to null.
+            if (NewCameraAdded) cameraRow = pmEnt.Cameras.Add(new Camera { Name = camera.Text });
+            if (NewLensAdded) lensRow = pmEnt.Lenses.Add(new Lens { Name = lens.Text });
+            file.Camera_id = cameraRow?.Id;
+            file.Camera = cameraRow;
+            file.Lens_id = lensRow?.Id;
+            file.Lens = lensRow;
             file.Tags.Clear();
             foreach (var item in selectedTags) file.Tags.Add(item);
             file.Faces.Clear();

@@ -41,6 +41,8 @@ namespace PhotoManager
                 return;
             }
 
+            Camera cameraRow = null;
+            Lens lensRow = null;
             if (keepCamera.IsChecked.Value == false)
             {
                 if (string.IsNullOrEmpty(camera.Text))
@@ -55,11 +57,11 @@ namespace PhotoManager
                         camera.Text = camera.Text.Remove(200);
                 }
 
-                // Any file whose camera name differs from the typed text flags a new camera, so
-                // this is true on almost any change; it also dereferences Camera, so a file with
-                // no camera row would fail here. Truncation above must run first so the comparison
-                // uses the stored text.
-                NewCameraAdded = pmEnt.Files.All(x => x.Camera.Name != camera.Text);
+                // The camera of the typed name, found once for all files; a new one is added before the
+                // loop when none has the name, and an empty text means none. Truncation above must run
+                // first so the lookup uses the stored text.
+                cameraRow = string.IsNullOrEmpty(camera.Text) ? null : pmEnt.Cameras.SingleOrDefault(x => x.Name == camera.Text);
+                NewCameraAdded = !string.IsNullOrEmpty(camera.Text) && cameraRow == null;
             }
 
             if (keepLens.IsChecked.Value == false)
@@ -76,7 +78,8 @@ namespace PhotoManager
                         lens.Text = lens.Text.Remove(200);
                 }
 
-                NewLensAdded = pmEnt.Files.All(x => x.Lens.Name != lens.Text);
+                lensRow = string.IsNullOrEmpty(lens.Text) ? null : pmEnt.Lenses.SingleOrDefault(x => x.Name == lens.Text);
+                NewLensAdded = !string.IsNullOrEmpty(lens.Text) && lensRow == null;
             }
 
             // Nothing-to-do check: every keep option is on, no tags are selected, and both tag and
@@ -141,6 +144,11 @@ namespace PhotoManager
             else if (rate5.IsChecked.Value)
                 rating = 5;
 
+            if (NewCameraAdded)
+                cameraRow = pmEnt.Cameras.Add(new Camera { Name = camera.Text });
+            if (NewLensAdded)
+                lensRow = pmEnt.Lenses.Add(new Lens { Name = lens.Text });
+
             foreach (string filename in fileList)
             {
                 var fileDb = pmEnt.FindFile(filename);
@@ -167,16 +175,19 @@ namespace PhotoManager
                     }
                 }
 
-                // This renames the shared Camera row that fileDb points to, so every other file
-                // linked to the same camera row gets the new name too, not only files in this
-                // list.
+                // The file points to the chosen camera and lens rows. The ids are set too: a camera
+                // or lens that was never loaded is not cleared by setting it to null.
                 if (keepCamera.IsChecked.Value == false)
-                    fileDb.Camera.Name = camera.Text;
+                {
+                    fileDb.Camera_id = cameraRow?.Id;
+                    fileDb.Camera = cameraRow;
+                }
 
-                // Same as camera: the shared Lens row is renamed, affecting all files that
-                // reference it.
                 if (keepLens.IsChecked.Value == false)
-                    fileDb.Lens.Name = lens.Text;
+                {
+                    fileDb.Lens_id = lensRow?.Id;
+                    fileDb.Lens = lensRow;
+                }
 
                 if (addTagToExisting.IsChecked.Value == true)
                 {

@@ -19,6 +19,8 @@ namespace PhotoManager
         private PhotoManagerEntities pmEnt;
         private BackgroundWorker worker;
         private FileList pendingNotified;
+        private bool dialogOpen;
+        private bool catalogueChanged;
 
         public MainWindow()
         {
@@ -57,6 +59,28 @@ namespace PhotoManager
             pmEnt?.Dispose();
             pmEnt = new PhotoManagerEntities();
             pmEnt.BuildCache();
+        }
+
+        private void ReloadCatalogue()
+        {
+            catalogueChanged = false;
+            OpenCatalogue();
+            ShowPhotos(null, null);
+        }
+
+        /// <summary>
+        /// Shows a dialog that works on the catalogue's context; a reload that a sync asked for meanwhile runs once it closes.
+        /// </summary>
+        private void ShowCatalogueDialog(Window dialog)
+        {
+            dialog.Owner = this;
+            dialogOpen = true;
+            dialog.ShowDialog();
+            dialogOpen = false;
+            if (catalogueChanged)
+            {
+                ReloadCatalogue();
+            }
         }
 
         private void ShowPhotos(object sender, RoutedEventArgs e)
@@ -103,8 +127,12 @@ namespace PhotoManager
 
                 if (walker.ChangesFound)
                 {
-                    OpenCatalogue();
-                    ShowPhotos(null, null);
+                    // An open dialog still uses the catalogue's context: the reload waits until it closes.
+                    catalogueChanged = true;
+                    if (!dialogOpen)
+                    {
+                        ReloadCatalogue();
+                    }
                 }
 
                 if (pendingNotified != null)
@@ -148,31 +176,43 @@ namespace PhotoManager
                     return;
                 }
 
-                new EditFileProperties(pmEnt, file) { Owner = this }.ShowDialog();
+                ShowCatalogueDialog(new EditFileProperties(pmEnt, file));
             }
             else if (selected.Count > 1)
             {
-                new EditListProperties(pmEnt, new FileList(selected)) { Owner = this }.ShowDialog();
+                if (selected.Any(x => pmEnt.FindFile(x) == null))
+                {
+                    Alerts.Warning("Some of the photos are not in the catalogue yet: synchronize first");
+                    return;
+                }
+
+                ShowCatalogueDialog(new EditListProperties(pmEnt, new FileList(selected)));
             }
         }
 
         private void faces_Click(object sender, RoutedEventArgs e)
         {
-            new FaceManager(pmEnt) { Owner = this }.ShowDialog();
+            ShowCatalogueDialog(new FaceManager(pmEnt));
         }
 
         private void taggingTool_Click(object sender, RoutedEventArgs e)
         {
-            new TaggingTool(pmEnt) { Owner = this }.ShowDialog();
+            ShowCatalogueDialog(new TaggingTool(pmEnt));
         }
 
         private void duplicates_Click(object sender, RoutedEventArgs e)
         {
-            new ViewDuplicateFiles(pmEnt) { Owner = this }.ShowDialog();
+            ShowCatalogueDialog(new ViewDuplicateFiles(pmEnt));
         }
 
         private void cleanup_Click(object sender, RoutedEventArgs e)
         {
+            if (worker != null && worker.IsBusy)
+            {
+                Alerts.Warning("A synchronization is running: clean up the catalogue after it");
+                return;
+            }
+
             CreateDB.Cleanup(App.DbPath, true);
             pmEnt.BuildCache();
             status.Text = "Catalogue cleaned up";
