@@ -37,7 +37,8 @@ namespace CyvaRia
 
 		private IDbCommand Prepare(string sql, object[] values)
 		{
-			if (connection == null || connection.State != ConnectionState.Open) _connect();
+			if (connection == null) _connect();
+			else if (connection.State != ConnectionState.Open) connection.Open();
 			command.CommandText = sql;
 			command.Parameters.Clear();
 			for (int i = 0; i < values.Length; i++)

@@ -117,7 +117,7 @@ namespace CyvaRia
 		/// </summary>
 		public static int OrientationString2Deg(string text)
 		{
-			var m = Regex.Match(text ?? "", @"rotate (\d+)", RegexOptions.IgnoreCase);
+			var m = Regex.Match(text, @"rotate (\d+)", RegexOptions.IgnoreCase);
 			return m.Success ? int.Parse(m.Groups[1].Value) : 0;
 		}
 

@@ -19,7 +19,7 @@ namespace CyvaRia
 
 		public static Rational FromString(string text)
 		{
-			string[] parts = (text ?? "").Split('/');
+			string[] parts = text.Split('/');
 			if (parts.Length > 2) throw new FormatException("Not a rational number: " + text);
 			return new Rational(double.Parse(parts[0], CultureInfo.InvariantCulture),
 				parts.Length == 2 ? double.Parse(parts[1], CultureInfo.InvariantCulture) : 1);

@@ -12,7 +12,7 @@ namespace CyvaRia
 
 		public RegexCaptures(string pattern, RegexOptions options) => regex = new Regex(pattern, options);
 
-		public void Match(string text) => match = regex.Match(text ?? "");
+		public void Match(string text) => match = regex.Match(text);
 
 		public bool IsMatched => match != null && match.Success;
 		public int NrOfCaptures => IsMatched ? match.Groups.Count - 1 : 0;
@@ -23,8 +23,8 @@ namespace CyvaRia
 		/// </summary>
 		public static string ExtractOne(string pattern, string input)
 		{
-			var m = Regex.Match(input ?? "", pattern);
-			return m.Success && m.Groups.Count > 1 ? m.Groups[1].Value : "";
+			var m = Regex.Match(input, pattern);
+			return m.Success ? m.Groups[1].Value : "";
 		}
 	}
 }

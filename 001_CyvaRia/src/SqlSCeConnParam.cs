@@ -22,7 +22,7 @@ namespace CyvaRia
 		/// </summary>
 		public static string SdfPath(string connectionString)
 		{
-			var sb = new DbConnectionStringBuilder { ConnectionString = connectionString ?? "" };
+			var sb = new DbConnectionStringBuilder { ConnectionString = connectionString };
 			return sb.TryGetValue("Data Source", out object path) ? (string)path : null;
 		}
 	}

@@ -22,7 +22,7 @@ namespace PhotoTools
         public static bool TryParse(string text, out GpsPos pos)
         {
             pos = null;
-            Match m = Format.Match(text ?? "");
+            Match m = Format.Match(text);
             if (!m.Success)
             {
                 return false;

@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Data.SqlServerCe;
 using System.IO;
 using Xunit;
 
@@ -28,6 +30,19 @@ namespace CyvaRia.Tests
 			Assert.True(DbOperationsSqlSCe.UpgradeDB(connStr, "4.0"));
 			Assert.True(DbOperationsSqlSCe.RepairDB(connStr));
 			Assert.Equal("Summer", db.GetElement("select Name from Albums"));
+		}
+
+		[Fact]
+		public void AClosedConnectionThatItIsHandedIsOpened()
+		{
+			string connStr = DbOperationsSqlSCe.BuildConnectionString(Path.Combine(dir, "photos.sdf"));
+			Assert.True(DbOperationsSqlSCe.CreateDB(connStr));
+			using (var conn = new SqlCeConnection(connStr))
+			{
+				var db = new DbOperationsSqlSCe(conn);
+				Assert.Equal("1", db.GetElement("select 1"));
+				Assert.Equal(ConnectionState.Open, conn.State);
+			}
 		}
 
 		[Fact]

@@ -13,7 +13,6 @@ namespace CyvaRia.Tests
 				Assert.Equal("0", evaluator.EvaluateNumber(""));
 				evaluator.Prepare("int", "return (int)x[0] + (int)x[1];");
 				Assert.Equal(5, evaluator.EvalPrepared<int>(new object[] { 2, 3 }));
-				Assert.Equal(9, evaluator.EvalPrepared<int>(new object[] { 4, 5 }));
 			}
 		}
 

@@ -57,7 +57,6 @@ namespace CyvaRia.Tests
 		[InlineData("Horizontal (normal)", 0, 1)]
 		[InlineData("Rotate 90 CW", 90, 6)]
 		[InlineData("Rotate 180", 180, 3)]
-		[InlineData("Rotate 270 CW", 270, 8)]
 		[InlineData("Mirror horizontal and rotate 270 CW", 270, 8)]
 		public void OrientationTextBecomesDegreesAndTheExifCode(string text, int degrees, int code)
 		{

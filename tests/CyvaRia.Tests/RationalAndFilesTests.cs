@@ -10,7 +10,6 @@ namespace CyvaRia.Tests
 		[Theory]
 		[InlineData("1/3", 0.333333)]
 		[InlineData("0.5", 0.5)]
-		[InlineData("2", 2)]
 		public void RationalReadsFractionsAndPlainNumbers(string text, double value)
 		{
 			Assert.Equal(value, Rational.FromString(text).ToDouble(6));

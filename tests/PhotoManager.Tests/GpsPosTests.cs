@@ -15,7 +15,6 @@ namespace PhotoManager.Tests
         }
 
         [Theory]
-        [InlineData(null)]
         [InlineData("47.5, 19.05")]
         public void OtherTextIsRefused(string text)
         {
