@@ -144,9 +144,9 @@ namespace PhotoManager
             else if (rate5.IsChecked.Value)
                 rating = 5;
 
-            if (NewCameraAdded)
+            if (keepCamera.IsChecked.Value == false && NewCameraAdded)
                 cameraRow = pmEnt.Cameras.Add(new Camera { Name = camera.Text });
-            if (NewLensAdded)
+            if (keepLens.IsChecked.Value == false && NewLensAdded)
                 lensRow = pmEnt.Lenses.Add(new Lens { Name = lens.Text });
 
             foreach (string filename in fileList)
