@@ -10,7 +10,7 @@ namespace CyvaRia.Tests
 	{
 		private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
-		[Fact]
+		[SqliteFact]
 		public void DatabaseIsCreatedUsedAndMaintained()
 		{
 			string connStr = DbOperationsSqlSCe.BuildConnectionString(Path.Combine(dir, "photos.sdf"), "secret");
@@ -32,7 +32,7 @@ namespace CyvaRia.Tests
 			Assert.Equal("Summer", db.GetElement("select Name from Albums"));
 		}
 
-		[Fact]
+		[SqliteFact]
 		public void AClosedConnectionThatItIsHandedIsOpened()
 		{
 			string connStr = DbOperationsSqlSCe.BuildConnectionString(Path.Combine(dir, "photos.sdf"));

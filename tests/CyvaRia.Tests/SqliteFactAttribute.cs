@@ -5,7 +5,7 @@ using Xunit;
 namespace CyvaRia.Tests
 {
 	/// <summary>
-	/// A test that runs SQLite through System.Data.SQLite: skipped off Windows where the package has no native
+	/// A test that runs SQLite through System.Data.SQLite (also under the SQL Server Compact stand-in): skipped off Windows where the package has no native
 	/// library for the machine, so none is copied beside the tests (Directory.Build.targets).
 	/// </summary>
 	public sealed class SqliteFactAttribute : FactAttribute
