@@ -10,18 +10,23 @@ namespace CyvaRia
 		{
 			get
 			{
-				if (!((Registry.CurrentUser.OpenSubKey(RegKey)?.GetValue(Misc.ExeName)) is string reg)) return false;
-				return string.Equals(reg, Misc.ExePath, System.StringComparison.InvariantCultureIgnoreCase);
+				using (var key = Registry.CurrentUser.OpenSubKey(RegKey))
+				{
+					if (!((key?.GetValue(Misc.ExeName)) is string reg)) return false;
+					return string.Equals(reg, Misc.ExePath, System.StringComparison.InvariantCultureIgnoreCase);
+				}
 			}
 			set
 			{
 				if (value)
 				{
-					var key = Registry.CurrentUser.CreateSubKey(RegKey);
-					if (key == null) throw new CyvaRiaException("Can not create registry entry");
-					key.SetValue(Misc.ExeName, Misc.ExePath);
+					using (var key = Registry.CurrentUser.CreateSubKey(RegKey))
+					{
+						if (key == null) throw new CyvaRiaException("Can not create registry entry");
+						key.SetValue(Misc.ExeName, Misc.ExePath);
+					}
 				}
-				else Registry.CurrentUser.OpenSubKey(RegKey,true)?.DeleteValue(Misc.ExeName, false);
+				else using (var key = Registry.CurrentUser.OpenSubKey(RegKey,true)) key?.DeleteValue(Misc.ExeName, false);
 			}
 		}
 	}

@@ -69,7 +69,7 @@ namespace CyvaRia
 			{
 				document.AppendChild(document.CreateElement(rootElement));
 				document.Save(filePath);
-				return true;
+				return isLoaded = true;
 			}
 			try
 			{
@@ -91,6 +91,7 @@ namespace CyvaRia
 			if (!File.Exists(defaultFile))
 			{
 				isLoaded = false;
+				if (document.DocumentElement == null) document.AppendChild(document.CreateElement(rootElement));
 				return false;
 			}
 			return Load(defaultFile, false);

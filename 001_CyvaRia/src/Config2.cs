@@ -48,7 +48,7 @@ namespace CyvaRia
 		{
 			bool s = true;
 			if (!user.ReadOnly) s = user.Save();
-			if (!sys.ReadOnly) s = s && sys.Save();
+			if (!sys.ReadOnly) s = sys.Save() && s;
 			return s;
 		}
 

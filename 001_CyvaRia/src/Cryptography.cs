@@ -110,7 +110,8 @@ namespace CyvaRia
 		{
 			if (string.IsNullOrEmpty(input)) return "";
 			byte[] retVal;
-			var mem = new MemoryStream(Convert.FromBase64String(input));
+			// Text written with TrimTrailingEq has lost its padding: it is put back.
+			var mem = new MemoryStream(Convert.FromBase64String(input.PadRight((input.Length + 3) / 4 * 4, '=')));
 			using (var aes = new AesCryptoServiceProvider())
 			using (var cs = new CryptoStream(mem, aes.CreateDecryptor(localKey, localIv), CryptoStreamMode.Read))
 			{

@@ -168,9 +168,14 @@ namespace CyvaRia
 				// Any failure is reported through Alerts and turned into false, so callers never
 				// see the exception.
 				dynamic engine = BuildObjectFromDll("SqlCeEngine", ver, connStr);
-				engine.CreateDatabase();
-
-			    engine.Dispose();
+				try
+				{
+					engine.CreateDatabase();
+				}
+				finally
+				{
+					engine.Dispose();
+				}
 			}
 			catch (Exception e)
 			{
@@ -187,10 +192,14 @@ namespace CyvaRia
 				// The dll is chosen by the file's own format version; an older-format file needs
 				// its matching dll.
 				dynamic engine = BuildObjectFromDll("SqlCeEngine", GetVersion(SqlSCeConnParam.SdfPath(connStr)), connStr);
-				bool result = engine.Verify();
-				engine.Dispose();
-
-				return result;
+				try
+				{
+					return engine.Verify();
+				}
+				finally
+				{
+					engine.Dispose();
+				}
 			}
 			catch (Exception e)
 			{
@@ -204,8 +213,14 @@ namespace CyvaRia
 			try
 			{
 				dynamic engine = BuildObjectFromDll("SqlCeEngine", GetVersion(SqlSCeConnParam.SdfPath(connStr)), connStr);
-				engine.Compact(resultConnStr);
-				engine.Dispose();
+				try
+				{
+					engine.Compact(resultConnStr);
+				}
+				finally
+				{
+					engine.Dispose();
+				}
 			}
 			catch (Exception e)
 			{
@@ -224,17 +239,22 @@ namespace CyvaRia
 			try
 			{
 				dynamic engine = BuildObjectFromDll("SqlCeEngine", ver, connStr);
-				// Without a result connection string the database is upgraded in place.
-				if (resultConnStr != null)
+				try
 				{
-					engine.Upgrade(resultConnStr);
+					// Without a result connection string the database is upgraded in place.
+					if (resultConnStr != null)
+					{
+						engine.Upgrade(resultConnStr);
+					}
+					else
+					{
+						engine.Upgrade();
+					}
 				}
-				else
+				finally
 				{
-					engine.Upgrade();
+					engine.Dispose();
 				}
-
-				engine.Dispose();
 			}
 			catch (Exception e)
 			{
@@ -250,10 +270,16 @@ namespace CyvaRia
 			{
 			    var sqlCeVer = GetVersion(SqlSCeConnParam.SdfPath(connStr));
 			    dynamic engine = BuildObjectFromDll("SqlCeEngine", sqlCeVer, connStr);
-                dynamic newIndx = LoadRepairOptionsFromDll(sqlCeVer);
+				try
+				{
+	                dynamic newIndx = LoadRepairOptionsFromDll(sqlCeVer);
 
-                engine.Repair(resultConnStr, newIndx);
-				engine.Dispose();
+	                engine.Repair(resultConnStr, newIndx);
+				}
+				finally
+				{
+					engine.Dispose();
+				}
 			}
 			catch (Exception e)
 			{

@@ -29,6 +29,9 @@ namespace CyvaRia.Tests
 			var hash = read.BuildHash();
 			Assert.Equal(3, hash.Count);
 			Assert.Equal("800", hash["Window::Width"]);
+			Assert.False(read.LoadDefault(Path.Combine(dir, "none.ini")));
+			read["Name"] = "Default";
+			Assert.Equal("Default", read["Name"]);
 
 			read.ReadOnly = true;
 			Assert.Throws<NotSupportedException>(() => read["Name"] = "Other");

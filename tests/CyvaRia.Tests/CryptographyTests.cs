@@ -64,6 +64,9 @@ namespace CyvaRia.Tests
 			try
 			{
 				Assert.Equal("kAFQmDzST7DWlj99KOF/cg", Cryptography.CalculateMD5Hash("abc"));
+				string encrypted = Cryptography.Encrypt("Photos of 2015", "password", "vector");
+				Assert.DoesNotContain("=", encrypted);
+				Assert.Equal("Photos of 2015", Cryptography.Decrypt(encrypted, "password", "vector"));
 			}
 			finally
 			{
