@@ -27,10 +27,10 @@ namespace PhotoManager
         private MD5 md5 = new MD5CryptoServiceProvider();
         private readonly Dictionary<string, DiskFileToDbMapper> newFiles = new Dictionary<string, DiskFileToDbMapper>();
         /// <summary>
-        /// Keyed by "directory id/file name", the same key shape used for the database dictionary
-        /// in Synchronize, so lookups and the missing-file check line up.
+        /// Keyed by "directory id/file name", the same key shape and comparer used for the database
+        /// dictionary in Synchronize, so lookups and the missing-file check line up.
         /// </summary>
-        private readonly Dictionary<string, DiskFileToDbMapper> existingFiles = new Dictionary<string, DiskFileToDbMapper>();
+        private readonly Dictionary<string, DiskFileToDbMapper> existingFiles = new Dictionary<string, DiskFileToDbMapper>(StringComparer.InvariantCultureIgnoreCase);
         /// <summary>
         /// Filled by the parsing task in Action and drained by Synchronize on the calling thread;
         /// the database context is only touched by the draining side.
@@ -237,17 +237,15 @@ namespace PhotoManager
         }
 
         /// <summary>
-        /// Sends each pending key to the worker's progress handler and clears the set; called only
-        /// from the draining thread.
+        /// Sends each pending key to the worker's progress handler and takes it out of the set, so a key
+        /// added meanwhile waits for the next call; called only from the draining thread.
         /// </summary>
         private void Notify()
         {
             foreach (var notify in progressNotifications.Keys)
             {
-                bckWorker.ReportProgress(0, notify);
+                if (progressNotifications.TryRemove(notify, out _)) bckWorker.ReportProgress(0, notify);
             }
-
-            progressNotifications.Clear();
         }
 
         public void Synchronize()
@@ -485,7 +483,7 @@ namespace PhotoManager
                         this.Notify();
                     }
 
-                    // A file that could not be read ends the parsing task; its error goes on to the caller.
+                    // The first file that could not be read is passed on to the caller once the others are done.
                     sendThread.GetAwaiter().GetResult();
                 }
                 finally
@@ -523,6 +521,8 @@ namespace PhotoManager
 
             var idxFiles = 0;
             var idxExisting = 0;
+            // A file locked or deleted during the scan is passed over, and its error thrown at the end.
+            IOException readError = null;
 
             if (totalNewFiles > 0)
             {
@@ -533,8 +533,12 @@ namespace PhotoManager
 				{
 					if (cancelToken.IsCancellationRequested) { return; }
                     // returns false if file was not changed so no need to update db
-                    this.UpdateFile(mapper);
-                    parsedFilesQueue.Enqueue(mapper);
+                    try
+                    {
+                        this.UpdateFile(mapper);
+                        parsedFilesQueue.Enqueue(mapper);
+                    }
+                    catch (IOException ex) { readError = readError ?? ex; }
 
                     if (++idxFiles % 10 == 0)
                     {
@@ -556,11 +560,15 @@ namespace PhotoManager
 				{
 					if (cancelToken.IsCancellationRequested) { return; }
 					// returns false if file was not changed so no need to update db
-					if (this.UpdateFile(mapper))
-                    {
-                        // Unchanged existing files are not queued, so they cost no database write.
-                        parsedFilesQueue.Enqueue(mapper);
-                    }
+					try
+					{
+						if (this.UpdateFile(mapper))
+	                    {
+	                        // Unchanged existing files are not queued, so they cost no database write.
+	                        parsedFilesQueue.Enqueue(mapper);
+	                    }
+					}
+					catch (IOException ex) { readError = readError ?? ex; }
 
                     if (++idxExisting % 10 == 0)
                     {
@@ -571,6 +579,7 @@ namespace PhotoManager
             }
 
 			UpdateProgress("Finalizing sync");
+            if (readError != null) { throw readError; }
         }
 
         // implements IDisposable

@@ -71,7 +71,10 @@ namespace PhotoManager {
             Close();
         }
         private void addNewFace_Click(object sender, RoutedEventArgs e) {
-            if (newFace.Text == @"") throw new InvalidOperationException(@"Can not add empty face");
+            if (newFace.Text == @"") {
+                Alerts.Error(@"Can not add empty face");
+                return;
+            }
             if (pmEnt.Faces.Any(x => x.Name.ToLower() == newFace.Text.ToLower())) {
                 Alerts.Error(@"Face already defined");
                 return;
@@ -84,7 +87,10 @@ namespace PhotoManager {
             newFace.Text = string.Empty;
         }
         private void addNewTag_Click(object sender, RoutedEventArgs e) {
-            if (newTag.Text == @"") throw new InvalidOperationException(@"Can not add empty tag");
+            if (newTag.Text == @"") {
+                Alerts.Error(@"Can not add empty tag");
+                return;
+            }
             if (pmEnt.Tags.Any(x => x.Name.ToLower() == newTag.Text.ToLower())) {
                 Alerts.Error(@"Tag already defined");
                 return;

@@ -254,7 +254,10 @@ namespace PhotoManager
         private void addNewFace_Click(object sender, RoutedEventArgs e)
         {
             if (newFace.Text == "")
-                throw new InvalidOperationException("Can not add empty face");
+            {
+                Alerts.Error("Can not add empty face");
+                return;
+            }
 
             // Duplicate check ignores case, so "Anna" and "anna" cannot both exist.
             if (pmEnt.Faces.Any(x => x.Name.ToLower() == newFace.Text.ToLower()))
@@ -281,7 +284,10 @@ namespace PhotoManager
         private void addNewTag_Click(object sender, RoutedEventArgs e)
         {
             if (newTag.Text == "")
-                throw new InvalidOperationException("Can not add empty tag");
+            {
+                Alerts.Error("Can not add empty tag");
+                return;
+            }
 
             if (pmEnt.Tags.Any(x => x.Name.ToLower() == newTag.Text.ToLower()))
             {

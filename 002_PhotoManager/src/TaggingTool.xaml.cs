@@ -155,7 +155,9 @@ namespace PhotoManager
             }
             catch (Exception ex)
             {
+                // Nothing was saved, so no count of updated images is shown.
                 CyvaRia.Alerts.Error(ex);
+                return;
             }
             finally
             {
