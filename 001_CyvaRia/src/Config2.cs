@@ -102,7 +102,7 @@ namespace CyvaRia
 
 
 		public T Get<T>(string category, T defaultVal)
- {
+		{
 			try
 			{
 				return (T)Convert.ChangeType(this[category], defaultVal.GetType());

@@ -9,7 +9,7 @@ namespace CyvaRia
 	{
 		public static bool TrimTrailingEq = false;
 
-		private static string ToBStr(byte[] b) => TrimTrailingEq ? RegexCaptures.ExtractOne($"^([^=]+)=*$", Convert.ToBase64String(b)) : Convert.ToBase64String(b);
+		private static string ToBStr(byte[] b) => TrimTrailingEq ? RegexCaptures.ExtractOne("^([^=]+)=*$", Convert.ToBase64String(b)) : Convert.ToBase64String(b);
 
 		// ----------------------------------------------------------
 
@@ -118,9 +118,9 @@ namespace CyvaRia
 				retVal = new byte[mem.Length];
 				cs.Read(retVal, 0, retVal.Length);
 			}
-			string locString = Encoding.UTF8.GetString(retVal);
-			int locIndex = locString.IndexOf('\0');
-			return locIndex >= 0 ? locString.Substring(0, locIndex) : locString;
+			string text = Encoding.UTF8.GetString(retVal);
+			int end = text.IndexOf('\0');
+			return end >= 0 ? text.Substring(0, end) : text;
 		}
 
 		public int EncryptFile(string path) => EncryptFile(path, key, iv);

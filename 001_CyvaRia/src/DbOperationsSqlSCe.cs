@@ -268,13 +268,13 @@ namespace CyvaRia
 		{
 			try
 			{
-			    var sqlCeVer = GetVersion(SqlSCeConnParam.SdfPath(connStr));
-			    dynamic engine = BuildObjectFromDll("SqlCeEngine", sqlCeVer, connStr);
+				var sqlCeVer = GetVersion(SqlSCeConnParam.SdfPath(connStr));
+				dynamic engine = BuildObjectFromDll("SqlCeEngine", sqlCeVer, connStr);
 				try
 				{
-	                dynamic newIndx = LoadRepairOptionsFromDll(sqlCeVer);
+					dynamic repairOption = LoadRepairOptionsFromDll(sqlCeVer);
 
-	                engine.Repair(resultConnStr, newIndx);
+					engine.Repair(resultConnStr, repairOption);
 				}
 				finally
 				{
