@@ -12,7 +12,7 @@ namespace PhotoManager
         /// Every "PhotoManager" in the path becomes "PhotoSelector", so the log and database sit in
         /// the folder shared with the companion program.
         /// </summary>
-        public static readonly string UserDirectory = Misc.UserDirectory.Replace("PhotoManager", "PhotoSelector");
+        public static readonly string UserDirectory = Misc.UserDirectory.Replace("PhotoManager", BrotherProgram);
         public static readonly string DbPath = Path.Combine(UserDirectory, "PhotoManager.db");
         public const string BrotherProgram = "PhotoSelector";
         private System.Threading.Mutex mutex;
@@ -24,11 +24,10 @@ namespace PhotoManager
             Alerts.MsgBox = CyvaRia.AlertMsgBox.Show;
 
             // Check if only one running
-            bool IsRunning;
-            // IsRunning is true only when this call created the mutex; the field keeps it held
-            // until exit.
-            mutex = new System.Threading.Mutex(true, @"Contoso_PhotoManager_2015", out IsRunning);
-            if (!IsRunning)
+            bool createdNew;
+            // The field keeps the mutex held until exit.
+            mutex = new System.Threading.Mutex(true, @"Contoso_PhotoManager_2015", out createdNew);
+            if (!createdNew)
             {
                 // Send to foreground
                 if (!Wrappers.FindAndActivatePrevious())

@@ -13,7 +13,7 @@ using CyvaRia;
 
 namespace PhotoManager
 {
-    // Walker files on disk
+    // Walks files on disk
     //   Update version if found in database
     //   otherwise add to database
     // Enumerates database and removes the ones with no file on disk
@@ -32,7 +32,7 @@ namespace PhotoManager
         /// </summary>
         private readonly Dictionary<string, DiskFileToDbMapper> existingFiles = new Dictionary<string, DiskFileToDbMapper>(StringComparer.InvariantCultureIgnoreCase);
         /// <summary>
-        /// Filled by the parsing task in Action and drained by Synchronize on the calling thread;
+        /// Filled by the parsing task in ParseFiles and drained by Synchronize on the calling thread;
         /// the database context is only touched by the draining side.
         /// </summary>
         private readonly ConcurrentQueue<DiskFileToDbMapper> parsedFilesQueue = new ConcurrentQueue<DiskFileToDbMapper>();
@@ -222,9 +222,9 @@ namespace PhotoManager
                 
                 if (exifData.TryGetValue("Flash", out exifValue)) { fm.DbFile.Flash = !String.IsNullOrEmpty(exifValue) && !exifValue.StartsWith("No") && !exifValue.StartsWith("Off") && !exifValue.Contains("Did not fire"); }
                 
-                if ((exifData.TryGetValue("F Number", out exifValue) || exifData.TryGetValue("Aperture Value", out exifValue) || exifData.TryGetValue("Aperture", out exifValue)) && Double.TryParse(exifValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var valueDouble2)) { fm.DbFile.Fnumber = valueDouble2; if (valueDouble2 < minFnumber) { minFnumber = valueDouble2; progressNotifications.TryAdd("period_min", true); } else if (valueDouble2 > maxFnumber) { maxFnumber = valueDouble2; progressNotifications.TryAdd("period_max", true); } }
+                if ((exifData.TryGetValue("F Number", out exifValue) || exifData.TryGetValue("Aperture Value", out exifValue) || exifData.TryGetValue("Aperture", out exifValue)) && Double.TryParse(exifValue, NumberStyles.Float, CultureInfo.InvariantCulture, out valueDouble)) { fm.DbFile.Fnumber = valueDouble; if (valueDouble < minFnumber) { minFnumber = valueDouble; progressNotifications.TryAdd("period_min", true); } else if (valueDouble > maxFnumber) { maxFnumber = valueDouble; progressNotifications.TryAdd("period_max", true); } }
                 
-                if ((exifData.TryGetValue("Shutter Speed Value", out exifValue) || exifData.TryGetValue("Shutter Speed", out exifValue) || exifData.TryGetValue("Exposure Time", out exifValue))) { var valueDouble5 = CyvaRia.Rational.FromString(exifValue).ToDouble(6); fm.DbFile.Exposure = valueDouble5; if (valueDouble5 < minExp) { minExp = valueDouble5; progressNotifications.TryAdd("period_min", true); } else if (valueDouble5 > maxExp) { maxExp = valueDouble5; progressNotifications.TryAdd("period_max", true); } }
+                if ((exifData.TryGetValue("Shutter Speed Value", out exifValue) || exifData.TryGetValue("Shutter Speed", out exifValue) || exifData.TryGetValue("Exposure Time", out exifValue))) { var exposure = CyvaRia.Rational.FromString(exifValue).ToDouble(6); fm.DbFile.Exposure = exposure; if (exposure < minExp) { minExp = exposure; progressNotifications.TryAdd("period_min", true); } else if (exposure > maxExp) { maxExp = exposure; progressNotifications.TryAdd("period_max", true); } }
             }
             catch(Exception ex)
             {
@@ -283,7 +283,7 @@ namespace PhotoManager
                 var cancellationSource = new CancellationTokenSource();
                 // Parsing starts before cameras, lenses and ranges are loaded; it only fills the
                 // queue, which is not read until those are ready.
-                var sendThread = Task.Factory.StartNew(() => this.Action(cancellationSource.Token), cancellationSource.Token);
+                var parseTask = Task.Factory.StartNew(() => this.ParseFiles(cancellationSource.Token), cancellationSource.Token);
                 
                 cameras.Clear();
                 foreach (var c in pmEnt.Cameras)
@@ -316,7 +316,7 @@ namespace PhotoManager
                 {
                     cancellationSource.Cancel();
                     // Waits at most five seconds; the task is not awaited beyond that.
-                    sendThread.Wait(5000);
+                    parseTask.Wait(5000);
                     return;
                 }
 
@@ -338,16 +338,16 @@ namespace PhotoManager
                     if (bckWorker.CancellationPending)
                     {
                         cancellationSource.Cancel();
-                        sendThread.Wait(5000);
+                        parseTask.Wait(5000);
                         return;
                     }
 
                     var saveAfter = Properties.Settings.Default.SyncSaveAfter;
 
                     // Runs until the task has ended and no items remain.
-                    while (!sendThread.IsCompleted || (parsedFilesQueue.IsEmpty == false))
+                    while (!parseTask.IsCompleted || (parsedFilesQueue.IsEmpty == false))
                     {
-                        if (bckWorker.CancellationPending) { cancellationSource.Cancel(); sendThread.Wait(5000); break; }
+                        if (bckWorker.CancellationPending) { cancellationSource.Cancel(); parseTask.Wait(5000); break; }
                         if (parsedFilesQueue.IsEmpty) { Thread.Sleep(100); continue; }
 
                         DiskFileToDbMapper mapper;
@@ -484,7 +484,7 @@ namespace PhotoManager
                     }
 
                     // The first file that could not be read is passed on to the caller once the others are done.
-                    sendThread.GetAwaiter().GetResult();
+                    parseTask.GetAwaiter().GetResult();
                 }
                 finally
                 {
@@ -506,7 +506,7 @@ namespace PhotoManager
 			var prev = progressNotifications.Where(x => x.Key.StartsWith("progress:")).Select(x => x.Key).ToList();
 			if (prev.Count > 0)
 			{
-				foreach (var k in prev) { bool bRes = progressNotifications.TryRemove(k, out bool bTemp); }
+				foreach (var k in prev) { progressNotifications.TryRemove(k, out _); }
 			}
 			progressNotifications.TryAdd(string.Format("progress:{0}", newP), true);
 			// after adding progress notification, add null values to parsedFilesQueue to trigger loop optimization
@@ -514,7 +514,7 @@ namespace PhotoManager
 		}
 
 		// the thread that parses all files
-		private void Action(CancellationToken cancelToken)
+		private void ParseFiles(CancellationToken cancelToken)
         {
             var totalNewFiles = newFiles.Count;
             var totalExistingFiles = existingFiles.Count;

@@ -172,9 +172,9 @@ namespace PhotoManager
 
             for (; i < dirs.Length; i++)
             {
-                string ppi = dirs[i];
-                var prid = dbDir?.Id ?? 0;
-                Directory dir = Directories.Where(d => d.Name == ppi && d.Parent_id == prid).SingleOrDefault();
+                string name = dirs[i];
+                long pid = dbDir?.Id ?? 0;
+                Directory dir = Directories.Where(d => d.Name == name && d.Parent_id == pid).SingleOrDefault();
 
                 if (dir == null)
                 {

@@ -106,8 +106,7 @@ namespace PhotoManager {
                 using (var stream = new StreamReader(pipeServer)) content = stream.ReadToEnd();
                 pipeServer.Close();
 
-                var args = content;
-                NotificationArrived?.Invoke(args);
+                NotificationArrived?.Invoke(content);
 
                 pipeServer.Dispose();
                 pipeServer = null;
